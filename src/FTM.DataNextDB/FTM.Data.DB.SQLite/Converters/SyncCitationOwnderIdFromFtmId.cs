@@ -1,0 +1,20 @@
+using System.Data.SQLite;
+
+namespace FTM.Data.DB.SQLite
+{
+    [SQLiteFunction(Name = "SYNC_CITATION_OWNERID_FROM_FTMID", Arguments = 1, FuncType = FunctionType.Scalar)]
+
+    public class SyncCitationOwnderIdFromFtmId : SQLiteFunctionCompositeBase
+    {
+        public override object Invoke(object[] args)
+        {
+            if (args == null || args.Length != 1)
+            {
+                return null;
+            }
+
+            var compositeText = args[0] as string;
+            return string.IsNullOrWhiteSpace(compositeText) ? null : (object) GetItemFromComposite(compositeText, 1).GetValueOrDefault();
+        }
+    }
+}

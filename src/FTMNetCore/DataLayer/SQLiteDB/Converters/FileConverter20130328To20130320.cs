@@ -1,0 +1,131 @@
+namespace FTM.Data.DB.SQLite
+{
+    using System;
+    using Data.NextDB.Converters;
+    using System.Data.SQLite;
+    using System.Collections.Generic;
+    using FTM.Data.NextDB;
+    using System.Diagnostics;
+
+    /// <summary>
+    /// Implements the <see cref="SQLiteSourceFileConverter"/> for converting files from version 20130328 to version 20130320.
+    /// </summary>
+    public class FileConverter20130328To20130320 : SQLiteSourceFileConverter
+    {
+        /// <summary>
+        /// Gets the source file descriptor.
+        /// </summary>
+        /// <value>The source file descriptor.</value>
+        public override FileDescriptor Source
+        {
+            get
+            {
+                return new FileDescriptor(20130328);
+            }
+        }
+
+        /// <summary>
+        /// Gets the target file descriptor.
+        /// </summary>
+        /// <value>The target file descriptor.</value>
+        public override FileDescriptor Target
+        {
+            get
+            {
+                return new FileDescriptor(20130320);
+            }
+        }
+
+        /// <summary>
+        /// Gets the password used by the <see cref="SQLiteSourceFileConverter"/>. Use this if you need to
+        /// supply the password in the by the converter after the file has been opened.
+        /// </summary>
+        /// <value><c>null</c> if no password is to be used, otherwise you can supply a string that will be used instead.</value>
+        /// <remarks>This property is mandatory if the underlying database needs conversion. For some SQLite files
+        /// the password needs to be altered when the converter starts.</remarks>
+        public override string ConverterPassword
+        {
+            get
+            {
+                return Password3;
+            }
+        }
+
+        /// <summary>
+        /// Performs the conversion on <paramref name="filename" />.
+        /// </summary>
+        /// <param name="filename">The filename.</param>
+        public override void Convert(string filename)
+        {
+            using (SQLiteConnection cnn = CreateSQLiteConnection(filename, this.ConverterPassword))
+            {
+                cnn.Open();
+
+                var transaction = cnn.BeginTransaction();
+                using (SQLiteCommand cmd = cnn.CreateCommand())
+                {
+                    Trace.TraceInformation("Rewriting Person table");
+                    cmd.CommandText = Properties.Resources.SQL20130328To20130320;
+                    cmd.ExecuteNonQuery();
+
+                    Dictionary<long, long> childIdsToPersonIds = new Dictionary<long, long>();
+                    cmd.CommandText = @"SELECT ID, PersonID FROM ChildRelationship WHERE Preferred = 1";
+                    using (SQLiteDataReader rdr = cmd.ExecuteReader())
+                    {
+                        while (rdr.Read())
+                        {
+                            long id = rdr.GetInt64(0);
+                            long personID = rdr.GetInt64(1);
+                            if (!childIdsToPersonIds.ContainsKey(personID))
+                            {
+                                childIdsToPersonIds.Add(personID, id);
+                            }
+                        }
+                    }
+
+                    Trace.TraceInformation("Copying preferred childrelationship ids to Person table");
+                    cmd.CommandText = @"UPDATE Person SET PreferredChildRelID = @childid WHERE ID = @id";
+                    cmd.Parameters.Add("@childid", System.Data.DbType.Int64);
+                    cmd.Parameters.Add("@id", System.Data.DbType.Int64);
+                    foreach (KeyValuePair<long, long> kvp in childIdsToPersonIds)
+                    {
+                        cmd.Parameters["@childid"].Value = kvp.Value;
+                        cmd.Parameters["@id"].Value = kvp.Key;
+                        cmd.ExecuteNonQuery();
+                    }
+                }
+                transaction.Commit();
+
+                Trace.TraceInformation("Updating schema version to {0}", Target.FileVersion);
+                using (SQLiteCommand cmd = cnn.CreateCommand())
+                {
+                    cmd.CommandText = @"PRAGMA user_version = 20130320";
+                    cmd.ExecuteNonQuery();
+                }
+
+                cnn.Close();
+            }
+        }
+
+        /// <summary>
+        /// Creates the <see cref="SQLiteConnection" /> needed to read/update a database.
+        /// </summary>
+        /// <param name="filename">The filename.</param>
+        /// <param name="password">The password.</param>
+        /// <returns>SQLiteConnection.</returns>
+        private static SQLiteConnection CreateSQLiteConnection(string filename, string password)
+        {
+            var csb = new SQLiteConnectionStringBuilder
+            {
+                DataSource = NextDbUtil.PrepareDataSourceFilePath(filename),
+                JournalMode = SQLiteJournalModeEnum.Memory,
+                SyncMode = SynchronizationModes.Normal,
+                Pooling = false,
+                Password = password,
+                ForeignKeys = false,
+                DateTimeKind = System.DateTimeKind.Utc,
+            };
+            return new SQLiteConnection(csb.ConnectionString);
+        }
+    }
+}
