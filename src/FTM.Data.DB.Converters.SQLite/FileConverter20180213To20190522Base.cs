@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
-using FTM.Data.NextDB.Helpers;
 using FTM.Shared;
 using FTM.Shared.Helpers;
 using Newtonsoft.Json;

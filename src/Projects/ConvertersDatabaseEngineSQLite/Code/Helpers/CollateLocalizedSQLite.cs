@@ -32,7 +32,7 @@ namespace FTM.SQLiteCustomFunctions
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
         private static extern int MultiByteToWideChar(int codePage, int dwFlags, IntPtr str1, int len1, char[] lpWideCharStr, int cchWideChar);
 
-        public override int LowLevelCompare(int len1, IntPtr ptr1, int len2, IntPtr ptr2)
+        public int LowLevelCompare(int len1, IntPtr ptr1, int len2, IntPtr ptr2)
         {
             char[] lpWideCharStr1 = new char[len1];
             char[] lpWideCharStr2 = new char[len2];
