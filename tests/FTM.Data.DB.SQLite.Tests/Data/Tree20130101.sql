@@ -1,0 +1,59 @@
+-- The oldest tree format, 20130101: its schema and a small family.
+CREATE TABLE Person(ID INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT, LastNameFirst TEXT, Sex INTEGER DEFAULT 0,
+    PreferredChildRelID INTEGER, PreferredRelID INTEGER, PreferredMediaFileID INTEGER,
+    CreateDate DATETIME DEFAULT CURRENT_TIMESTAMP, UpdateDate DATETIME DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE Relationship(ID INTEGER PRIMARY KEY AUTOINCREMENT, Person1ID INTEGER, Person2ID INTEGER);
+CREATE TABLE ChildRelationship(ID INTEGER PRIMARY KEY AUTOINCREMENT, PersonID INTEGER, RelationshipID INTEGER, Preferred INTEGER DEFAULT 0);
+CREATE UNIQUE INDEX IX_ChildRelationship_PersonRelationship ON ChildRelationship(PersonID, RelationshipID);
+CREATE TABLE FactType(ID INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT, Tag TEXT);
+CREATE TABLE Place(ID INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT);
+CREATE TABLE Fact(ID INTEGER PRIMARY KEY AUTOINCREMENT, LinkID INTEGER, LinkTableID INTEGER, FactTypeID INTEGER, Date TEXT,
+    PlaceID INTEGER, Text TEXT, Preferred INTEGER DEFAULT 0);
+CREATE TABLE Note(ID INTEGER PRIMARY KEY AUTOINCREMENT, LinkID INTEGER, LinkTableID INTEGER, NoteText TEXT);
+CREATE TABLE MasterSource(ID INTEGER PRIMARY KEY AUTOINCREMENT, Title TEXT);
+CREATE TABLE Source(ID INTEGER PRIMARY KEY AUTOINCREMENT, MasterSourceID INTEGER, PageNumber TEXT);
+CREATE TABLE SourceLink(ID INTEGER PRIMARY KEY AUTOINCREMENT, SourceID INTEGER, LinkID INTEGER, LinkTableID INTEGER);
+CREATE TABLE MediaFile(ID INTEGER PRIMARY KEY AUTOINCREMENT, FileName TEXT, Thumbnail BLOB);
+CREATE TABLE MediaLink(ID INTEGER PRIMARY KEY AUTOINCREMENT, MediaFileID INTEGER, LinkID INTEGER, LinkTableID INTEGER);
+CREATE TABLE Category(ID INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT,
+    CreateDate DATETIME DEFAULT CURRENT_TIMESTAMP, UpdateDate DATETIME DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE FileCategoryRel(MediaFileID INTEGER, CategoryID INTEGER,
+    CreateDate DATETIME DEFAULT CURRENT_TIMESTAMP, UpdateDate DATETIME DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE Task(ID INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT);
+CREATE TABLE TaskCategory(ID INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT,
+    CreateDate DATETIME DEFAULT CURRENT_TIMESTAMP, UpdateDate DATETIME DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE TaskCategoryRel(TaskID INTEGER, TaskCategoryID INTEGER,
+    CreateDate DATETIME DEFAULT CURRENT_TIMESTAMP, UpdateDate DATETIME DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE Setting(ID INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT, StringValue TEXT,
+    CreateDate DATETIME DEFAULT CURRENT_TIMESTAMP, UpdateDate DATETIME DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE PersonExternal(ID INTEGER PRIMARY KEY AUTOINCREMENT, PersonID INTEGER, ExternalID TEXT);
+CREATE TABLE Deleted(ID INTEGER PRIMARY KEY AUTOINCREMENT, TableName TEXT, DeletedID INTEGER, DeleteDate DATETIME DEFAULT CURRENT_TIMESTAMP);
+
+INSERT INTO FactType(ID, Name, Tag) VALUES (1, 'Birth', 'BIRT'), (2, 'Death', 'DEAT'), (3, 'Marriage', 'MARR');
+
+-- Anna and Nils Berg, married, with their son Erik.
+INSERT INTO Person(ID, Name, LastNameFirst, Sex, PreferredChildRelID, PreferredRelID) VALUES
+    (1, 'Anna Maria /Berg/', '/Berg/ Anna Maria', 2, NULL, 1),
+    (2, 'Nils /Berg/ Sr', '/Berg/ Nils Sr', 1, NULL, 1),
+    (3, 'Erik /Berg/', '/Berg/ Erik', 1, 1, NULL);
+INSERT INTO Relationship(ID, Person1ID, Person2ID) VALUES (1, 2, 1);
+INSERT INTO ChildRelationship(ID, PersonID, RelationshipID, Preferred) VALUES (1, 3, 1, 0);
+INSERT INTO Place(ID, Name) VALUES (1, 'Uppsala, Sweden');
+INSERT INTO Fact(ID, LinkID, LinkTableID, FactTypeID, Date, PlaceID, Text, Preferred) VALUES
+    (1, 1, 5, 1, '12 Mar 1850', 1, NULL, 1),
+    (2, 2, 5, 1, 'Abt 1848', NULL, NULL, 1),
+    (3, 1, 7, 3, 'Bet 1870 and 1872', 1, NULL, 1),
+    (4, 2, 5, 2, 'From 1901 to 1902', NULL, NULL, 1),
+    (5, 3, 5, 1, '', NULL, NULL, 1);
+INSERT INTO Note(ID, LinkID, LinkTableID, NoteText) VALUES (1, 1, 5, 'Moved to Uppsala in 1869.');
+INSERT INTO MasterSource(ID, Title) VALUES (1, 'Uppsala parish records');
+INSERT INTO Source(ID, MasterSourceID, PageNumber) VALUES (1, 1, 'p. 12');
+INSERT INTO SourceLink(ID, SourceID, LinkID, LinkTableID) VALUES (1, 1, 1, 2);
+INSERT INTO MediaFile(ID, FileName, Thumbnail) VALUES (1, '~\photo.jpg', NULL), (2, '~\census.jpg', NULL);
+INSERT INTO MediaLink(ID, MediaFileID, LinkID, LinkTableID) VALUES (1, 1, 1, 5), (2, 2, 2, 5);
+INSERT INTO Category(ID, Name) VALUES (1, 'Photos'), (2, 'Census'), (3, 'Letters');
+INSERT INTO FileCategoryRel(MediaFileID, CategoryID) VALUES (1, 1), (2, 2), (2, 3);
+INSERT INTO Task(ID, Name) VALUES (1, 'Find Erik''s baptism');
+INSERT INTO TaskCategory(ID, Name) VALUES (1, 'Church records');
+INSERT INTO TaskCategoryRel(TaskID, TaskCategoryID) VALUES (1, 1);
+INSERT INTO Setting(Name, StringValue) VALUES ('BookmarkedPeople', '1; 3');
