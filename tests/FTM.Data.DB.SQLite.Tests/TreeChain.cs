@@ -9,16 +9,23 @@ namespace FTM.Data.DB.SQLite.Tests
     /// </summary>
     internal static class TreeChain
     {
-        private static readonly SQLiteSourceFileConverter[] Upgrades =
+        private static SQLiteSourceFileConverter[] Upgrades()
         {
-            new FileConverter20130101To20130320(),
-            new FileConverter20130320To20130328(),
-            new FileConverter20130328To20130717(),
-            new FileConverter20130717To20140204(),
-            new FileConverter20140204To20160222(),
-            new FileConverter20160222To20160317(),
-            new FileConverter20160317To20160500(),
-        };
+            return new SQLiteSourceFileConverter[]
+            {
+                new FileConverter20130101To20130320(),
+                new FileConverter20130320To20130328(),
+                new FileConverter20130328To20130717(),
+                new FileConverter20130717To20140204(),
+                new FileConverter20140204To20160222(),
+                new FileConverter20160222To20160317(),
+                new FileConverter20160317To20160500(),
+                new FileConverter20160500To20160921(),
+                new FileConverter20160921To20170413(),
+                new FileConverter20170413To20170505(),
+                new FileConverter20170505To20170913(),
+            };
+        }
 
         private static readonly Dictionary<int, int> Passwords = new Dictionary<int, int>
         {
@@ -32,22 +39,34 @@ namespace FTM.Data.DB.SQLite.Tests
 
         /// <summary>
         /// A new tree file of the given version in its own folder; extraSql runs on the oldest format first.
+        /// A synced tree (from 20160921) gets the old sync file, with syncSql run on it, beside it at 20160500.
         /// </summary>
-        public static string Make(int version, string extraSql = "")
+        public static string Make(int version, string extraSql = "", string syncSql = null)
         {
             var path = TreeFile.Create(Path.Combine(TreeFile.NewFolder(), "Tree.ftm"), 20130101, TreeFile.Password(3),
                 TreeFile.Data("Tree20130101.sql") + extraSql);
-            foreach (var converter in Upgrades)
+            foreach (var converter in Upgrades())
             {
                 if (converter.Source.FileVersion >= version)
                 {
                     break;
                 }
 
+                if (syncSql != null && converter.Source.FileVersion == 20160500)
+                {
+                    converter.SyncFilename = MakeOldSyncFile(path, syncSql);
+                }
+
                 converter.Convert(path);
             }
 
             return path;
+        }
+
+        public static string MakeOldSyncFile(string treePath, string syncSql)
+        {
+            return TreeFile.Create(Path.Combine(Path.GetDirectoryName(treePath), "Tree.sync"), 0, TreeFile.Password(3),
+                TreeFile.Data("OldSync.sql") + syncSql);
         }
 
         public static List<string> Rows(string path, int version, string sql)

@@ -1,0 +1,1 @@
+UPDATE Person SET DateSort = YEAR_FROM_DATE(NULL) WHERE DateSort IS NULL OR DateSort <= 0;

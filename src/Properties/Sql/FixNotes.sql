@@ -1,0 +1,1 @@
+DELETE FROM Note WHERE NoteText IS NULL OR TRIM(NoteText) = '';

@@ -1,0 +1,19 @@
+-- A synced tree never reuses an ID: each AUTOINCREMENT sequence is at least its table's highest ID.
+UPDATE sqlite_sequence SET seq = MAX(seq, IFNULL((SELECT MAX(ID) FROM Person), 0)) WHERE name = 'Person';
+UPDATE sqlite_sequence SET seq = MAX(seq, IFNULL((SELECT MAX(ID) FROM Relationship), 0)) WHERE name = 'Relationship';
+UPDATE sqlite_sequence SET seq = MAX(seq, IFNULL((SELECT MAX(ID) FROM ChildRelationship), 0)) WHERE name = 'ChildRelationship';
+UPDATE sqlite_sequence SET seq = MAX(seq, IFNULL((SELECT MAX(ID) FROM FactType), 0)) WHERE name = 'FactType';
+UPDATE sqlite_sequence SET seq = MAX(seq, IFNULL((SELECT MAX(ID) FROM Place), 0)) WHERE name = 'Place';
+UPDATE sqlite_sequence SET seq = MAX(seq, IFNULL((SELECT MAX(ID) FROM Fact), 0)) WHERE name = 'Fact';
+UPDATE sqlite_sequence SET seq = MAX(seq, IFNULL((SELECT MAX(ID) FROM Note), 0)) WHERE name = 'Note';
+UPDATE sqlite_sequence SET seq = MAX(seq, IFNULL((SELECT MAX(ID) FROM MasterSource), 0)) WHERE name = 'MasterSource';
+UPDATE sqlite_sequence SET seq = MAX(seq, IFNULL((SELECT MAX(ID) FROM Source), 0)) WHERE name = 'Source';
+UPDATE sqlite_sequence SET seq = MAX(seq, IFNULL((SELECT MAX(ID) FROM SourceLink), 0)) WHERE name = 'SourceLink';
+UPDATE sqlite_sequence SET seq = MAX(seq, IFNULL((SELECT MAX(ID) FROM MediaFile), 0)) WHERE name = 'MediaFile';
+UPDATE sqlite_sequence SET seq = MAX(seq, IFNULL((SELECT MAX(ID) FROM MediaLink), 0)) WHERE name = 'MediaLink';
+UPDATE sqlite_sequence SET seq = MAX(seq, IFNULL((SELECT MAX(ID) FROM Task), 0)) WHERE name = 'Task';
+UPDATE sqlite_sequence SET seq = MAX(seq, IFNULL((SELECT MAX(ID) FROM Tag), 0)) WHERE name = 'Tag';
+UPDATE sqlite_sequence SET seq = MAX(seq, IFNULL((SELECT MAX(ID) FROM TagLink), 0)) WHERE name = 'TagLink';
+UPDATE sqlite_sequence SET seq = MAX(seq, IFNULL((SELECT MAX(ID) FROM Setting), 0)) WHERE name = 'Setting';
+UPDATE sqlite_sequence SET seq = MAX(seq, IFNULL((SELECT MAX(ID) FROM PersonExternal), 0)) WHERE name = 'PersonExternal';
+UPDATE sqlite_sequence SET seq = MAX(seq, IFNULL((SELECT MAX(ID) FROM Deleted), 0)) WHERE name = 'Deleted';

@@ -1,0 +1,22 @@
+-- The sync tables go, with the triggers that recorded deletions for them.
+DROP TRIGGER IF EXISTS Deleted_Person;
+DROP TRIGGER IF EXISTS Deleted_Relationship;
+DROP TRIGGER IF EXISTS Deleted_Fact;
+DROP TRIGGER IF EXISTS Deleted_Note;
+DROP TRIGGER IF EXISTS Deleted_Source;
+DROP TRIGGER IF EXISTS Deleted_MediaFile;
+DROP TABLE IF EXISTS Sync_Person;
+DROP TABLE IF EXISTS Sync_Relationship;
+DROP TABLE IF EXISTS Sync_Fact;
+DROP TABLE IF EXISTS Sync_FactDelete;
+DROP TABLE IF EXISTS Sync_Weblink;
+DROP TABLE IF EXISTS Sync_Note;
+DROP TABLE IF EXISTS Sync_Repository;
+DROP TABLE IF EXISTS Sync_Source;
+DROP TABLE IF EXISTS Sync_Citation;
+DROP TABLE IF EXISTS Sync_CitationReference;
+DROP TABLE IF EXISTS Sync_Artifact;
+DROP TABLE IF EXISTS Sync_ArtifactReference;
+DROP TABLE IF EXISTS Sync_Media;
+DROP TABLE IF EXISTS Sync_Setting;
+DROP TABLE IF EXISTS Sync_State;
