@@ -24,6 +24,10 @@ namespace FTM.Data.DB.SQLite.Tests
                 new FileConverter20160921To20170413(),
                 new FileConverter20170413To20170505(),
                 new FileConverter20170505To20170913(),
+                new FileConverter20170913To20180117(),
+                new FileConverter20180117To20180213(),
+                new FileConverter20180213To20190522(),
+                new FileConverter20190522To20190614(),
             };
         }
 
@@ -40,13 +44,22 @@ namespace FTM.Data.DB.SQLite.Tests
         /// <summary>
         /// A new tree file of the given version in its own folder; extraSql runs on the oldest format first.
         /// A synced tree (from 20160921) gets the old sync file, with syncSql run on it, beside it at 20160500.
+        /// sql20170913 runs when the tree is at 20170913. The tree is "Tree.ftm" in folder, else in a new folder.
         /// </summary>
-        public static string Make(int version, string extraSql = "", string syncSql = null)
+        public static string Make(int version, string extraSql = "", string syncSql = null, string sql20170913 = null, string folder = null)
         {
-            var path = TreeFile.Create(Path.Combine(TreeFile.NewFolder(), "Tree.ftm"), 20130101, TreeFile.Password(3),
+            var path = TreeFile.Create(Path.Combine(folder ?? TreeFile.NewFolder(), "Tree.ftm"), 20130101, TreeFile.Password(3),
                 TreeFile.Data("Tree20130101.sql") + extraSql);
             foreach (var converter in Upgrades())
             {
+                if (sql20170913 != null && converter.Source.FileVersion == 20170913)
+                {
+                    using (var connection = TreeFile.Open(path, TreeFile.Password(7)))
+                    {
+                        TreeFile.Execute(connection, sql20170913);
+                    }
+                }
+
                 if (converter.Source.FileVersion >= version)
                 {
                     break;

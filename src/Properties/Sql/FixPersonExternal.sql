@@ -1,0 +1,1 @@
+DELETE FROM PersonExternal WHERE PersonID NOT IN (SELECT ID FROM Person);

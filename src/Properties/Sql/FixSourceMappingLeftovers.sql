@@ -1,0 +1,1 @@
+DELETE FROM Sync_Source WHERE FtmId NOT IN (SELECT ID FROM Source);

@@ -1,0 +1,2 @@
+-- The crop of a person's picture, as JSON.
+ALTER TABLE Person ADD COLUMN PreferredMediaFileCrop TEXT;

@@ -1,0 +1,9 @@
+-- Settings get a UID, media a file hash; the Darkroom originals and dynamic filters get their tables.
+ALTER TABLE Setting ADD COLUMN UID TEXT;
+UPDATE Setting SET UID = GENERATE_UID();
+ALTER TABLE MediaFile ADD COLUMN FileHash TEXT;
+CREATE TABLE MediaFileOriginal(ID INTEGER PRIMARY KEY AUTOINCREMENT, MediaFileID INTEGER, FileHash TEXT);
+CREATE TABLE DynamicFilter(ID INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT, Type INTEGER DEFAULT 0, RootPersonID INTEGER, Colors TEXT,
+    IsFrozen INTEGER DEFAULT 0, ResultSetIsReady INTEGER DEFAULT 1, UID TEXT);
+CREATE TABLE DynamicFilterItem(ID INTEGER PRIMARY KEY AUTOINCREMENT, FilterID INTEGER, FilterJson TEXT, FilterSQL TEXT, OperationID INTEGER,
+    IncludeID INTEGER, IncludeFilter INTEGER, OrderNum INTEGER, ParentItem INTEGER, UID TEXT);

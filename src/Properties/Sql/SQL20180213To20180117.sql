@@ -1,0 +1,4 @@
+DELETE FROM Setting WHERE Name = 'HomePersonPicture';
+ALTER TABLE Setting DROP COLUMN UID;
+ALTER TABLE MediaFile DROP COLUMN FileHash;
+DROP TABLE IF EXISTS MediaFileOriginal;

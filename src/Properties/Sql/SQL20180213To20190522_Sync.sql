@@ -1,0 +1,2 @@
+-- Media are synced again.
+UPDATE Sync_Media SET State = 0, Attempts = 0;
