@@ -17,11 +17,17 @@ namespace FTM.Data.DB.SQLite
             { "JAN", "FEB", "MAR", "APR", "MAY", "JUN", "JUL", "AUG", "SEP", "OCT", "NOV", "DEC" };
 
         /// <summary>
-        /// The decoded date, a <see cref="DateRange"/> for a range, or null when the text is no date.
+        /// The decoded date, a <see cref="DateRange"/> for a range, null for null or empty text, and for other
+        /// text that is no date a <see cref="Date"/> with no year, month or day.
         /// </summary>
         public static IDate DecodeDate(this string text)
         {
-            return Parse(text, out _, out _);
+            if (string.IsNullOrEmpty(text))
+            {
+                return null;
+            }
+
+            return Parse(text, out _, out _) ?? new Date(null, null, null);
         }
 
         /// <summary>

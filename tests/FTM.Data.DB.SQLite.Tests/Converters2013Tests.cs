@@ -10,14 +10,15 @@ namespace FTM.Data.DB.SQLite.Tests
         public void Upgrade20130101To20130320TurnsCategoriesAndBookmarksIntoTags()
         {
             var path = TreeChain.Make(20130101,
-                "CREATE TABLE Tag(ID INTEGER PRIMARY KEY, Leftover TEXT); CREATE TABLE TagLink(ID INTEGER PRIMARY KEY, Leftover TEXT);");
+                "CREATE TABLE Tag(ID INTEGER PRIMARY KEY, Leftover TEXT); CREATE TABLE TagLink(ID INTEGER PRIMARY KEY, Leftover TEXT);" +
+                "INSERT INTO Category(ID, Name) VALUES (4, 'Farms'), (5, 'Farms'); INSERT INTO FileCategoryRel(MediaFileID, CategoryID) VALUES (1, 4), (1, 4), (2, 5);");
 
             new FileConverter20130101To20130320().Convert(path);
 
-            Assert.Equal(new[] { "SYS_BOOKMARK|1|5", "Photos|0|13", "Census|0|13", "Letters|0|13", "Church records|0|9" },
-                TreeChain.Rows(path, 20130320, "SELECT Name, IsSystem, TableID FROM Tag ORDER BY ID"));
-            Assert.Equal(new[] { "SYS_BOOKMARK|1|5", "SYS_BOOKMARK|3|5", "Photos|1|13", "Census|2|13", "Letters|2|13", "Church records|1|9" },
-                TreeChain.Rows(path, 20130320, "SELECT t.Name, l.LinkID, l.LinkTableID FROM TagLink l JOIN Tag t ON t.ID = l.TagID ORDER BY l.ID"));
+            Assert.Equal(new[] { "1|SYS_BOOKMARK|1|5", "2|Photos|0|13", "3|Census|0|13", "4|Letters|0|13", "5|Farms|0|13", "6|Farms|0|13", "7|Church records|0|9" },
+                TreeChain.Rows(path, 20130320, "SELECT ID, Name, IsSystem, TableID FROM Tag ORDER BY ID"));
+            Assert.Equal(new[] { "1|1|5", "1|3|5", "2|1|13", "3|2|13", "4|2|13", "5|1|13", "5|1|13", "6|2|13", "7|1|9" },
+                TreeChain.Rows(path, 20130320, "SELECT TagID, LinkID, LinkTableID FROM TagLink ORDER BY ID"));
             Assert.Empty(TreeChain.Rows(path, 20130320,
                 "SELECT name FROM sqlite_master WHERE name IN ('Category', 'TaskCategory', 'FileCategoryRel', 'TaskCategoryRel', 'IX_ChildRelationship_PersonRelationship') " +
                 "UNION ALL SELECT Name FROM Setting WHERE Name = 'BookmarkedPeople'"));
@@ -106,11 +107,11 @@ namespace FTM.Data.DB.SQLite.Tests
         [Fact]
         public void FactSortKeysAndDateSortComeAndGo()
         {
-            var path = TreeChain.Make(20130717);
+            var path = TreeChain.Make(20130717, "INSERT INTO Fact(ID, LinkID, LinkTableID, FactTypeID, Date) VALUES (6, 3, 5, 2, 'unknown');");
 
             new FileConverter20130717To20140204().Convert(path);
 
-            Assert.Equal(new[] { "1|18500312||0|", "2|18480000||1|", "3|18700000|18720000|0|1", "4|19010000|19020000|0|2", "5|99991231||0|" },
+            Assert.Equal(new[] { "1|18500312||0|", "2|18480000||1|", "3|18700000|18720000|0|1", "4|19010000|19020000|0|2", "5|99991231||0|", "6|99990000||0|" },
                 TreeChain.Rows(path, 20140204, "SELECT ID, Sort1, Sort2, Modifier1, Modifier2 FROM Fact ORDER BY ID"));
             Assert.Equal(new[] { "1850", "1848", "9999" }, TreeChain.Rows(path, 20140204, "SELECT DateSort FROM Person ORDER BY ID"));
 

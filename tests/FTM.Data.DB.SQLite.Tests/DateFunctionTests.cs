@@ -15,32 +15,27 @@ namespace FTM.Data.DB.SQLite.Tests
         }
 
         [Theory]
-        [InlineData("12 Mar 1850", "18500312||0||1850")]
-        [InlineData("Mar 1850", "18500300||0||1850")]
-        [InlineData("1850", "18500000||0||1850")]
-        [InlineData("12 Mar", "99990312||0||9999")]
-        [InlineData("Abt 1850", "18500000||1||1850")]
-        [InlineData("Bef 12 Mar 1850", "18500312||2||1850")]
-        [InlineData("aft Mar 1850", "18500300||3||1850")]
-        [InlineData("Est 1850", "18500000||4||1850")]
-        [InlineData("Cal 1850", "18500000||5||1850")]
-        [InlineData("Bet 1850 and 3 Apr 1860", "18500000|18600403|0|1|1850")]
-        [InlineData("From Mar 1850 to 1860", "18500300|18600000|0|2|1850")]
-        public void DatesDecodeToSortKeysAndModifiers(string date, string expected)
+        [InlineData("'12 Mar 1850'", "18500312||0||1850")]
+        [InlineData("'Mar 1850'", "18500300||0||1850")]
+        [InlineData("'1850'", "18500000||0||1850")]
+        [InlineData("'12 Mar'", "99990312||0||9999")]
+        [InlineData("'Abt 1850'", "18500000||1||1850")]
+        [InlineData("'Bef 12 Mar 1850'", "18500312||2||1850")]
+        [InlineData("'aft Mar 1850'", "18500300||3||1850")]
+        [InlineData("'Est 1850'", "18500000||4||1850")]
+        [InlineData("'Cal 1850'", "18500000||5||1850")]
+        [InlineData("'Bet 1850 and 3 Apr 1860'", "18500000|18600403|0|1|1850")]
+        [InlineData("'From Mar 1850 to 1860'", "18500300|18600000|0|2|1850")]
+        [InlineData("'no date here'", "99990000||0||9999")]
+        [InlineData("'Bet 1850'", "99990000||0||9999")]
+        [InlineData("'32 Mar 1850'", "99990000||0||9999")]
+        [InlineData("''", "99991231||0||9999")]
+        [InlineData("NULL", "99991231||0||9999")]
+        public void DateTextsDecodeToSortKeysAndModifiers(string dateSql, string expected)
         {
+            // Text that is no date sorts at the end of the year 9999; null or empty text after all dates.
             Assert.Equal(expected, Evaluate(
-                $"SELECT SORT1_FROM_DATE('{date}'), SORT2_FROM_DATE('{date}'), MODIFIER1_FROM_DATE('{date}'), MODIFIER2_FROM_DATE('{date}'), YEAR_FROM_DATE('{date}')"));
-        }
-
-        [Theory]
-        [InlineData("'no date here'")]
-        [InlineData("'Bet 1850'")]
-        [InlineData("'32 Mar 1850'")]
-        [InlineData("NULL")]
-        public void TextThatIsNoDateSortsLast(string dateSql)
-        {
-            Assert.Equal("99991231|||9999", Evaluate(
-                $"SELECT SORT1_FROM_DATE({dateSql}), SORT2_FROM_DATE({dateSql}), MODIFIER2_FROM_DATE({dateSql}), YEAR_FROM_DATE({dateSql})"));
+                $"SELECT SORT1_FROM_DATE({dateSql}), SORT2_FROM_DATE({dateSql}), MODIFIER1_FROM_DATE({dateSql}), MODIFIER2_FROM_DATE({dateSql}), YEAR_FROM_DATE({dateSql})"));
         }
     }
 }

@@ -5,12 +5,12 @@ INSERT INTO ChildRelationship_New(ID, PersonID, RelationshipID, Preferred) SELEC
 DROP TABLE ChildRelationship;
 ALTER TABLE ChildRelationship_New RENAME TO ChildRelationship;
 
--- Tags replace the media and task categories.
+-- Tags replace the media and task categories; a tree may hold two categories of one name, so neither table is unique.
 CREATE TABLE Tag(ID INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT NOT NULL, IsSystem INTEGER NOT NULL DEFAULT 0, TableID INTEGER NOT NULL,
-    CreateDate DATETIME DEFAULT CURRENT_TIMESTAMP, UpdateDate DATETIME DEFAULT CURRENT_TIMESTAMP, UNIQUE(Name, TableID));
+    CreateDate DATETIME DEFAULT CURRENT_TIMESTAMP, UpdateDate DATETIME DEFAULT CURRENT_TIMESTAMP);
 CREATE INDEX IX_Tag_Name ON Tag(Name);
 CREATE INDEX IX_Tag_TableID ON Tag(TableID);
 CREATE INDEX IX_Tag_UpdateDate ON Tag(UpdateDate);
 CREATE TABLE TagLink(ID INTEGER PRIMARY KEY AUTOINCREMENT, TagID INTEGER NOT NULL, LinkID INTEGER NOT NULL, LinkTableID INTEGER NOT NULL,
-    CreateDate DATETIME DEFAULT CURRENT_TIMESTAMP, UpdateDate DATETIME DEFAULT CURRENT_TIMESTAMP, UNIQUE(TagID, LinkID, LinkTableID));
+    CreateDate DATETIME DEFAULT CURRENT_TIMESTAMP, UpdateDate DATETIME DEFAULT CURRENT_TIMESTAMP);
 CREATE INDEX IX_TagLink_UpdateDate ON TagLink(UpdateDate);
