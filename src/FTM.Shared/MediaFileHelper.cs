@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -47,6 +48,12 @@ namespace FTM.Shared
 
             var value = image.GetPropertyItem(OrientationTagId).Value;
             var orientation = value == null || value.Length < 2 ? 0 : BitConverter.ToUInt16(value, 0);
+            if (orientation >= Orientations.Length)
+            {
+                // libgdiplus gives the value's bytes in the file's own byte order: this one was written big-endian ("MM").
+                orientation = BinaryPrimitives.ReverseEndianness((ushort)orientation);
+            }
+
             if (orientation < 1 || orientation >= Orientations.Length)
             {
                 return false;
@@ -64,7 +71,11 @@ namespace FTM.Shared
             var scale = Math.Min(1.0, (double)ThumbnailSize / Math.Max(image.Width, image.Height));
             var width = Math.Max(1, (int)Math.Round(image.Width * scale));
             var height = Math.Max(1, (int)Math.Round(image.Height * scale));
-            return new Bitmap(image, width, height);
+            // libgdiplus's RotateFlip does not flip (a flip without a turn) the bitmap that the scaling drew, but it flips a copy.
+            using (var scaled = new Bitmap(image, width, height))
+            {
+                return (Bitmap)scaled.Clone();
+            }
         }
 
         public static byte[] SaveThumbnail(Bitmap thumbnail)

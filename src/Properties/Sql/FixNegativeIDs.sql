@@ -9,6 +9,7 @@ UPDATE sqlite_sequence SET seq = (SELECT MAX(ID) FROM Person) WHERE name = 'Pers
 UPDATE ChildRelationship SET PersonID = (SELECT NewID FROM NegativePersonIDs WHERE OldID = PersonID) WHERE PersonID < 0;
 UPDATE Relationship SET Person1ID = (SELECT NewID FROM NegativePersonIDs WHERE OldID = Person1ID) WHERE Person1ID < 0;
 UPDATE Relationship SET Person2ID = (SELECT NewID FROM NegativePersonIDs WHERE OldID = Person2ID) WHERE Person2ID < 0;
+UPDATE PersonExternal SET PersonID = (SELECT NewID FROM NegativePersonIDs WHERE OldID = PersonID) WHERE PersonID < 0;
 UPDATE Fact SET LinkID = (SELECT NewID FROM NegativePersonIDs WHERE OldID = LinkID) WHERE LinkTableID = 5 AND LinkID < 0;
 UPDATE Note SET LinkID = (SELECT NewID FROM NegativePersonIDs WHERE OldID = LinkID) WHERE LinkTableID = 5 AND LinkID < 0;
 UPDATE MediaLink SET LinkID = (SELECT NewID FROM NegativePersonIDs WHERE OldID = LinkID) WHERE LinkTableID = 5 AND LinkID < 0;
