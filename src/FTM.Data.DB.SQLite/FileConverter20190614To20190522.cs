@@ -6,7 +6,7 @@ namespace FTM.Data.DB.SQLite
 {
     /// <summary>
     /// The 20190522 format keeps a ResultSet_&lt;FilterID&gt; table for every DynamicFilter; 20190614 dropped them.
-    /// Each missing one is made again and filled by running its filter's items.
+    /// Each missing one is made again and filled by running its filter's items; it is marked ready only where one had a FilterSQL.
     /// </summary>
     public class FileConverter20190614To20190522 : SqLiteSourceFileConverterBase
     {
@@ -69,9 +69,13 @@ namespace FTM.Data.DB.SQLite
                         command.ExecuteNonQuery();
                     }
 
-                    command.CommandText = "UPDATE DynamicFilter SET ResultSetIsReady = 1 WHERE ID = @filterId";
-                    command.Parameters.AddWithValue("@filterId", filterId);
-                    command.ExecuteNonQuery();
+                    // Only a FilterSQL fills the set: one left empty without it (an hourglass, no items) stays not ready.
+                    if (filterSqls.Count > 0)
+                    {
+                        command.CommandText = "UPDATE DynamicFilter SET ResultSetIsReady = 1 WHERE ID = @filterId";
+                        command.Parameters.AddWithValue("@filterId", filterId);
+                        command.ExecuteNonQuery();
+                    }
                 }
             }
         }

@@ -106,16 +106,18 @@ namespace FTM.Data.DB.SQLite.Tests
         [Fact]
         public void Upgrade20180117To20180213OnASyncedTreeKeepsItsSyncState()
         {
-            var path = TreeChain.Make(20180117, syncSql: "",
+            // The last sync was 2017-01-01 00:10: Person 90's deletion went with it, Fact 91's and Note 1's came after it.
+            var path = TreeChain.Make(20180117, syncSql: "UPDATE State SET LastSync = '2017-01-01 00:10:00';",
                 sql20170913: "INSERT INTO Setting(Name, StringValue) VALUES ('SyncVersion', '12'); INSERT INTO Sync_Source(FtmId, AmtId) VALUES (99, 'gone');" +
-                    "DELETE FROM Note WHERE ID = 1;");
+                    "DELETE FROM Note WHERE ID = 1; INSERT INTO Deleted(TableName, DeletedID, DeleteDate) VALUES " +
+                    "('Person', 90, strftime('%s', '2017-01-01 00:05:00')), ('Fact', 91, strftime('%s', '2017-01-01 00:15:00'));");
 
             new FileConverter20180117To20180213().Convert(path);
 
             Assert.Equal(new[] { "4242|12" }, TreeChain.Rows(path, 20180213, "SELECT TreeId, SyncVersion FROM Sync_State"));
             Assert.Empty(TreeChain.Rows(path, 20180213, "SELECT ID FROM Setting WHERE Name = 'SyncVersion'"));
             Assert.Equal(new[] { "1" }, TreeChain.Rows(path, 20180213, "SELECT FtmId FROM Sync_Source"));
-            Assert.Equal(new[] { "Note|1" }, TreeChain.Rows(path, 20180213, "SELECT TableName, DeletedID FROM Deleted"));
+            Assert.Equal(new[] { "Note|1", "Fact|91" }, TreeChain.Rows(path, 20180213, "SELECT TableName, DeletedID FROM Deleted ORDER BY ID"));
             Assert.Equal(6, TreeChain.Rows(path, 20180213, "SELECT name FROM sqlite_master WHERE name LIKE 'Deleted$_%' ESCAPE '$'").Count);
         }
 
@@ -186,13 +188,15 @@ namespace FTM.Data.DB.SQLite.Tests
 
             Assert.Empty(TreeChain.Rows(path, 20190614, "SELECT name FROM sqlite_master WHERE name LIKE 'ResultSet%'"));
             Assert.Equal(new[] { "0" }, TreeChain.Rows(path, 20190614, "SELECT DISTINCT ResultSetIsReady FROM DynamicFilter"));
+            TreeChain.Rows(path, 20190614, "INSERT INTO DynamicFilter(ID, Name, ResultSetIsReady) VALUES (6, 'No items', 0)");
 
             new FileConverter20190614To20190522().Convert(path);
 
-            Assert.Equal(new[] { "1" }, TreeChain.Rows(path, 20190522, "SELECT DISTINCT ResultSetIsReady FROM DynamicFilter"));
+            // The hourglass (3) has no FilterSQL and filter 6 no items: their sets are made empty and stay not ready.
+            Assert.Equal(new[] { "1|1", "2|1", "3|0", "4|1", "5|1", "6|0" }, TreeChain.Rows(path, 20190522, "SELECT ID, ResultSetIsReady FROM DynamicFilter ORDER BY ID"));
             Assert.Equal(new[] { "1|3", "2|1", "2|2", "4|1", "4|2", "4|3", "5|1", "5|2", "5|3" }, TreeChain.Rows(path, 20190522,
                 "SELECT 1, PersonID FROM ResultSet_1 UNION ALL SELECT 2, PersonID FROM ResultSet_2 UNION ALL SELECT 3, PersonID FROM ResultSet_3 " +
-                "UNION ALL SELECT 4, PersonID FROM ResultSet_4 UNION ALL SELECT 5, PersonID FROM ResultSet_5 ORDER BY 1, 2"));
+                "UNION ALL SELECT 4, PersonID FROM ResultSet_4 UNION ALL SELECT 5, PersonID FROM ResultSet_5 UNION ALL SELECT 6, PersonID FROM ResultSet_6 ORDER BY 1, 2"));
         }
 
         [Fact]

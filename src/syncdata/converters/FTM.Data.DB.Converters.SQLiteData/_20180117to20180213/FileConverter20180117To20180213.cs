@@ -305,7 +305,7 @@ namespace FTM.Data.DB.SQLite
                     using (var queryCommand = connection.CreateCommand())
                     {
                         queryCommand.CommandText = "SELECT LastSync FROM Sync_State";
-                        lastSync = (DateTime)queryCommand.ExecuteScalar();
+                        lastSync = DateTimeOffset.FromUnixTimeSeconds((long)queryCommand.ExecuteScalar()).UtcDateTime;
                     }
                 }
                 catch
