@@ -13,7 +13,8 @@ namespace FTM.Data.DB.SQLite.Tests
             var path = TreeChain.Make(20160500);
             var syncFile = TreeChain.MakeOldSyncFile(path, "");
 
-            new FileConverter20160500To20160921 { SyncFilename = syncFile }.Convert(path);
+            // The sync file's name comes with a line break.
+            new FileConverter20160500To20160921 { SyncFilename = syncFile + "\r\n" }.Convert(path);
 
             Assert.False(File.Exists(syncFile));
             Assert.False(TreeFile.Opens(path, TreeFile.Password(6)));

@@ -115,7 +115,7 @@ namespace FTM.Data.DB.SQLite
 
         private void CheckAndUpdateSyncBase(SQLiteConnection mainConnection)
         {
-            if (!string.IsNullOrEmpty(SyncFilename) && File.Exists(SyncFilename))
+            if (!string.IsNullOrEmpty(SyncFilename) && File.Exists(SyncFilename.Replace("\r", "").Replace("\n", "")))
             {
                 try
                 {
