@@ -97,6 +97,7 @@ namespace FTM.Data.DB.SQLite
                 {
                     var fullpath = fullPathFunc(media, folder);
                     var hashNewFormat = File.Exists(fullpath) ? hashFunc(fullpath) : null;
+                    updateMediaFileHash.Parameters.Clear();
                     updateMediaFileHash.Parameters.AddWithValue("@id", media.Id);
                     updateMediaFileHash.Parameters.AddWithValue("@filehash", hashNewFormat);
                     updateMediaFileHash.ExecuteNonQuery();
@@ -166,6 +167,7 @@ namespace FTM.Data.DB.SQLite
                 foreach (var pictureProfile in pictureProfiles)
                 {
                     pathCrop(pictureProfile);
+                    updateFileHash.Parameters.Clear();
                     updateFileHash.Parameters.AddWithValue("@id", pictureProfile.Id);
                     updateFileHash.Parameters.AddWithValue("@crop", pictureProfile.Crop);
                     updateFileHash.ExecuteNonQuery();

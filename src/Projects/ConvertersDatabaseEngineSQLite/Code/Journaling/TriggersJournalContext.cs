@@ -152,7 +152,7 @@ namespace FTM.Data.DB.SQLite.Journaling
 
                 command.Parameters.Add(new SQLiteParameter { Value = _version});
                 command.Parameters.Add(new SQLiteParameter { Value = _internalVersion });
-                command.Parameters.Add(new SQLiteParameter { Value = ConvertToUnixTime(DateTime.Now)});
+                command.Parameters.Add(new SQLiteParameter { Value = ConvertToUnixTime(DateTime.UtcNow)});
 
                 command.ExecuteNonQuery();
             }

@@ -150,6 +150,7 @@ namespace FTM.Data.DB.SQLite
                 cmd.CommandText = "UPDATE MediaFile SET FileHash = @filehash WHERE ID = @id";
                 foreach (var hash in hashList)
                 {
+                    cmd.Parameters.Clear();
                     cmd.Parameters.AddWithValue("@id", hash.Item1);
                     cmd.Parameters.AddWithValue("@filehash", hash.Item2);
                     cmd.ExecuteNonQuery();
@@ -200,6 +201,7 @@ namespace FTM.Data.DB.SQLite
                     var patchResult = PatchDarkroomOriginal(filePath.Item1, filePath.Item2, StorageProvider.GetMediaDirectory(SourceFilename));
                     if (patchResult.Item1)
                     {
+                        cmd.Parameters.Clear();
                         cmd.Parameters.AddWithValue("@id", filePath.Item1);
                         cmd.Parameters.AddWithValue("@filehash", patchResult.Item2);
                         cmd.ExecuteNonQuery();
