@@ -7,6 +7,7 @@ using System.Linq;
 using FTM.Data.DB.SQLite.Properties;
 using FTM.Data.DF.Utils;
 using FTM.Shared;
+using FTM.Shared.Helpers;
 using Newtonsoft.Json;
 using SharedFTMSecure;
 
@@ -35,13 +36,13 @@ namespace FTM.Data.DB.SQLite
             }
 
             var syncCount = GetSyncTablesCount(connection);
-            var syncTableIsNotEmpty = false;
+            var syncStateTableIsEmpty = false;
             if (syncCount == CountOfSyncTables)
             {
-                syncTableIsNotEmpty = IsSyncStateTableEmpty(connection);
+                syncStateTableIsEmpty = IsSyncStateTableEmpty(connection);
             }
 
-            if (syncCount == CountOfSyncTables && !syncTableIsNotEmpty)
+            if (syncCount == CountOfSyncTables && !syncStateTableIsEmpty)
             {
                 using (var command = connection.CreateCommand())
                 {
@@ -267,9 +268,8 @@ namespace FTM.Data.DB.SQLite
         private bool VerifySyncDatabase(SQLiteConnection connection)
         {
             var syncTablesCount = GetSyncTablesCount(connection);
-            var verControl = CountOfSyncTables;
 
-            return syncTablesCount == verControl;
+            return syncTablesCount == CountOfSyncTables;
         }
 
         private string GetFileHash(string filename)
@@ -358,7 +358,7 @@ namespace FTM.Data.DB.SQLite
         private void ConvertPersonGroups(SQLiteTransaction transaction, SQLiteConnection connection)
         {
             var hasError = false;
-            var verControl = new List<int>();
+            var groupIdsToDrop = new List<int>();
 
             using (var cmd = connection.CreateCommand())
             {
@@ -386,17 +386,17 @@ namespace FTM.Data.DB.SQLite
                         var subGroupsId = new List<int>();
                         var colors = new List<int>();
 
-                        verControl.Add(groupId);
+                        groupIdsToDrop.Add(groupId);
 
                         int checkSize = 0;
                         // 5 = FamilyGroup
-                        if (5 == type)
+                        if ((int)PersonGroupType.UnionSubgroup == type)
                         {
                             continue;
                         }
 
                         // 4 = HourglassGroup
-                        if (4 == type)
+                        if ((int)PersonGroupType.Union == type)
                         {
                             if(reader.IsDBNull(5) || reader.IsDBNull(6) || reader.IsDBNull(7) || reader.IsDBNull(8))
                             {
@@ -430,7 +430,7 @@ namespace FTM.Data.DB.SQLite
                                         break;
                                     }
 
-                                    verControl.Add(id);
+                                    groupIdsToDrop.Add(id);
                                 }
                             }
 
@@ -441,7 +441,7 @@ namespace FTM.Data.DB.SQLite
                             }
                         }
                         // 0 = CircleGroup
-                        else if (type == 0)
+                        else if (type == (int)PersonGroupType.Color)
                         {
                             using (var cmdCheck = connection.CreateCommand())
                             {
@@ -456,43 +456,43 @@ namespace FTM.Data.DB.SQLite
                             }
                         }
 
-                        using (var cmdTemp = connection.CreateCommand())
+                        using (var insertFilterCommand = connection.CreateCommand())
                         {
-                            cmdTemp.Transaction = transaction;
+                            insertFilterCommand.Transaction = transaction;
 
-                            cmdTemp.Parameters.Add("@name", System.Data.DbType.String).Value = groupName;
-                            cmdTemp.Parameters.Add("@type", System.Data.DbType.Int32).Value = type;
-                            cmdTemp.Parameters.Add("@rootPersonID", System.Data.DbType.Int32).Value = rootPersonId;
+                            insertFilterCommand.Parameters.Add("@name", System.Data.DbType.String).Value = groupName;
+                            insertFilterCommand.Parameters.Add("@type", System.Data.DbType.Int32).Value = type;
+                            insertFilterCommand.Parameters.Add("@rootPersonID", System.Data.DbType.Int32).Value = rootPersonId;
 
-                            cmdTemp.Transaction = transaction;
+                            insertFilterCommand.Transaction = transaction;
 
                             if (colors.Count > 0)
                             {
-                                cmdTemp.CommandText = "INSERT INTO DynamicFilter " +
+                                insertFilterCommand.CommandText = "INSERT INTO DynamicFilter " +
                                         "([Name], [Type], [RootPersonID], [Colors], [IsFrozen], [UID]) " +
                                         "VALUES (@name, @type, @rootPersonID, @colors, 1, GENERATE_UID());select last_insert_rowid();";
 
-                                cmdTemp.Parameters.Add("@colors", System.Data.DbType.String).Value = JsonConvert.SerializeObject(colors);
+                                insertFilterCommand.Parameters.Add("@colors", System.Data.DbType.String).Value = JsonConvert.SerializeObject(colors);
                             }
                             else
                             {
-                                cmdTemp.CommandText = "INSERT INTO DynamicFilter " +
+                                insertFilterCommand.CommandText = "INSERT INTO DynamicFilter " +
                                         "([Name], [Type], [RootPersonID], [Colors], [IsFrozen], [UID]) " +
                                         "VALUES (@name, @type, @rootPersonID, @colors, @isFrozen, GENERATE_UID());select last_insert_rowid();";
 
                                 if (colorValue.HasValue)
                                 {
-                                    cmdTemp.Parameters.Add("@colors", System.Data.DbType.String).Value = JsonConvert.SerializeObject(new int[] { colorValue.Value });
+                                    insertFilterCommand.Parameters.Add("@colors", System.Data.DbType.String).Value = JsonConvert.SerializeObject(new int[] { colorValue.Value });
                                 }
                                 else
                                 {
-                                    cmdTemp.Parameters.Add("@colors", System.Data.DbType.String).Value = DBNull.Value;
+                                    insertFilterCommand.Parameters.Add("@colors", System.Data.DbType.String).Value = DBNull.Value;
                                 }
 
-                                cmdTemp.Parameters.Add("@isFrozen", System.Data.DbType.Boolean).Value = type != 0;
+                                insertFilterCommand.Parameters.Add("@isFrozen", System.Data.DbType.Boolean).Value = type != (int)PersonGroupType.Color;
                             }
 
-                            var result = cmdTemp.ExecuteScalar();
+                            var result = insertFilterCommand.ExecuteScalar();
                             if (result == null)
                             {
                                 hasError = true;
@@ -512,7 +512,7 @@ namespace FTM.Data.DB.SQLite
                                 cmdCopyIds.Transaction = transaction;
 
                                 // 4 = HourglassGroup
-                                if (4 == type) 
+                                if ((int)PersonGroupType.Union == type) 
                                 {
                                     // Success check
                                     if (4 == subGroupsId.Count)
@@ -536,7 +536,7 @@ namespace FTM.Data.DB.SQLite
                             }
 
                             // FIRST FAMILY RULE
-                            if (type == 0) 
+                            if (type == (int)PersonGroupType.Color) 
                             {
                                 // OTHER THAN SPECIAL FAMILY GROUPS HAS SIZE = 1
                                 if (1 == checkSize) 
@@ -647,7 +647,7 @@ namespace FTM.Data.DB.SQLite
                                 }                                
                             }
 
-                            if (1 == type || 2 == type || 3 == type || 4 == type)
+                            if (1 == type || 2 == type || 3 == type || (int)PersonGroupType.Union == type)
                             {
                                 using (var addFilterRuleCommand = connection.CreateCommand())
                                 {
@@ -695,7 +695,7 @@ namespace FTM.Data.DB.SQLite
                                             $"UNION ALL SELECT Relationship.Person2ID FROM Relationship INNER JOIN Children ON Relationship.Person1ID = Children.ChildPersonID " +
                                             $"UNION ALL SELECT Relationship.Person1ID FROM Relationship INNER JOIN Children ON Relationship.Person2ID = Children.ChildPersonID";
                                     }
-                                    else if (4 == type)
+                                    else if ((int)PersonGroupType.Union == type)
                                     {
                                         addFilterRuleCommand.Parameters["@filterJson"].Value = $@"{{""Generations"":999,""IncludeAllParents"":false,""IncludeAllSpouses"":false,""DescendantsGenerations"":0,""Type"":22,""PersonID"":{rootPersonId},""SchemaVersion"":1}}";
                                         addFilterRuleCommand.Parameters["@filterSql"].Value = null;
@@ -713,7 +713,7 @@ namespace FTM.Data.DB.SQLite
             {
                 dropCommand.Transaction = transaction;
 
-                foreach (var groupId in verControl)
+                foreach (var groupId in groupIdsToDrop)
                 {
                     dropCommand.CommandText = $"DROP TABLE IF EXISTS PersonGroup{groupId}";
                     dropCommand.ExecuteNonQuery();

@@ -59,7 +59,7 @@ namespace FTM.Data.DB.SQLite
 
         private void MigratePersonGroups(SQLiteTransaction transaction, SQLiteConnection connection)
         {
-            var success = false;
+            var hasError = false;
             var filterIdList = new List<int>();
 
             using (var command = connection.CreateCommand())
@@ -123,7 +123,7 @@ namespace FTM.Data.DB.SQLite
                                         var scalar = command2.ExecuteScalar();
                                         if (scalar == null)
                                         {
-                                            success = true;
+                                            hasError = true;
                                             break;
                                         }
                                         createdGroupIds.Add((long)scalar);
@@ -149,7 +149,7 @@ namespace FTM.Data.DB.SQLite
                                 {
                                     if (colors.Length != 4)
                                     {
-                                        success = true;
+                                        hasError = true;
                                         break;
                                     }
 
@@ -167,14 +167,14 @@ namespace FTM.Data.DB.SQLite
                                             var scalar = command2.ExecuteScalar();
                                             if (scalar == null)
                                             {
-                                                success = true;
+                                                hasError = true;
                                                 break;
                                             }
                                             createdGroupIds.Add((long)scalar);
                                         }
                                         if (createdGroupIds.Count != 4)
                                         {
-                                            success = true;
+                                            hasError = true;
                                             break;
                                         }
                                     }
@@ -209,7 +209,7 @@ namespace FTM.Data.DB.SQLite
                                     var result = command2.ExecuteScalar();
                                     if (result == null)
                                     {
-                                        success = true;
+                                        hasError = true;
                                         break;
                                     }
                                     var groupId = (long)result;
@@ -279,7 +279,7 @@ namespace FTM.Data.DB.SQLite
                 command.ExecuteNonQuery();
             }
 
-            if (success)
+            if (hasError)
             {
                 throw new Exception("Migrate of the person groups failed");
             }
