@@ -205,12 +205,12 @@ namespace FTM.Data.DB.SQLite.Journaling
                 var columnList = ColumnListForTable(tableName, command);
 
                 // INSERT trigger
-                var columnListSeparated1 = string.Join(", ", columnList.Select(columnName => "'" + columnName + "', new." + columnName));
-                builderCommand.AppendFormat(insertTriggerQueryFromat, tableName, tableId, columnListSeparated1);
+                var newValuesList = string.Join(", ", columnList.Select(columnName => "'" + columnName + "', new." + columnName));
+                builderCommand.AppendFormat(insertTriggerQueryFormat, tableName, tableId, newValuesList);
 
                 // DELETE trigger
-                var columnListSeparated2 = string.Join(", ", columnList.Select(columnName => "'" + columnName + "', old." + columnName));
-                builderCommand.AppendFormat(deleteTriggerQueryFromat, tableName, tableId, columnListSeparated2);
+                var oldValuesList = string.Join(", ", columnList.Select(columnName => "'" + columnName + "', old." + columnName));
+                builderCommand.AppendFormat(deleteTriggerQueryFormat, tableName, tableId, oldValuesList);
 
                 // UPDATE columns triggers
                 foreach (var columnName in columnList)
@@ -292,14 +292,14 @@ namespace FTM.Data.DB.SQLite.Journaling
         private bool _isStarted;
         private string _version;
         private long _internalVersion;
-        private const string insertTriggerQueryFromat = @"CREATE TEMP TRIGGER Converter_Changes_{0}_INSERT AFTER INSERT ON main.{0} 
+        private const string insertTriggerQueryFormat = @"CREATE TEMP TRIGGER Converter_Changes_{0}_INSERT AFTER INSERT ON main.{0} 
                 BEGIN 
                     INSERT INTO Converter_Document_Changes(TableName, TableID, OperationType, OID, OldValues, NewValues) 
                     SELECT '{0}' as TableName, {1:D} as TableID, 1 as OperationType, new.ID as OID, '{{}}' as OldValues, 
                     PROCESS_A_COMPACT_OPERATION_FUNC('INSERT', {2}) as NewValues; 
                 END;
                 ";
-        private const string deleteTriggerQueryFromat = @"CREATE TEMP TRIGGER Converter_Changes_{0}_DELETE BEFORE DELETE ON main.{0}
+        private const string deleteTriggerQueryFormat = @"CREATE TEMP TRIGGER Converter_Changes_{0}_DELETE BEFORE DELETE ON main.{0}
                         BEGIN 
                             INSERT INTO Converter_Document_Changes(TableName, TableID, OperationType, OID, OldValues, NewValues) 
                             SELECT '{0}' as TableName, {1:D} as TableID, 2 as OperationType, old.ID as OID, 

@@ -156,7 +156,7 @@ namespace FTM.Data.DB.SQLite
                     }
                 }
 
-                var initialContextsDictionary = new[] { 
+                var initialContextNames = new[] { 
                          "Cemetery",
                          "Census",
                          "Documents",
@@ -204,7 +204,7 @@ namespace FTM.Data.DB.SQLite
                                 DateTime createDate = tagReader.GetDateTime(2);
                                 DateTime updateDate = tagReader.GetDateTime(3);
 
-                                var contextID = (!initialContextsDictionary.Contains(name) ? ++generatedContextIndex : ++initialContextIndex);
+                                var contextID = (!initialContextNames.Contains(name) ? ++generatedContextIndex : ++initialContextIndex);
 
                                 categoryKeysConvertion.Add(tagID, contextID);
 

@@ -214,7 +214,7 @@ namespace FTM.Data.DB.SQLite
 
                             // In case the filename is a windows special path add the media root
                             var filePath = filename;
-                            if ((filename.IndexOf(@"~\")).Equals(0))
+                            if (filename.IndexOf(@"~\") == 0)
                             {
                                 filePath = Path.Combine(mediaPath, FileUtils.GetValidatedFilePath(filename.Substring(@"~\".Length)));
                             }

@@ -79,7 +79,7 @@ namespace FTM.Data.DB.SQLite
 
             //        5. Update croppedFileHash from PictureProfile.
             //     We can find PictureProfile by filename in folder 'Person Profiles'. The filename equals the person ID. If file vanished, we should not write croppedFileHash in JSON
-            var pathToCropped = Path.Combine(pictureProfileDirectory, $"{pictureProfileInfo.Id}{".png"}");
+            var pathToCropped = Path.Combine(pictureProfileDirectory, $"{pictureProfileInfo.Id}.png");
             if (File.Exists(pathToCropped))
             {
                 crop["croppedFileHash"] = HashUtil.GetFileMd5(pathToCropped);

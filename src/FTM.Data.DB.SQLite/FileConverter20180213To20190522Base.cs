@@ -37,7 +37,7 @@ namespace FTM.Data.DB.SQLite
 
         private static MediaInfo CreateMediaInfo(IDataRecord reader)
         {
-            return new MediaInfoOriginal
+            return new MediaInfo
             {
                 Id = reader.GetInt64(0),
                 FileName = reader.GetString(1),
@@ -75,10 +75,10 @@ namespace FTM.Data.DB.SQLite
 
         private string GetFullPathToMediaFileOriginal(MediaInfo media, string mediaDirectory)
         {
-            if (media is MediaInfoOriginal originialMedia)
+            if (media is MediaInfoOriginal originalMedia)
             {
                 var pathOfMedia = MediaFileHelper.GetPathOfMedia(media.FileName, mediaDirectory);
-                return $"{mediaDirectory}\\Darkroom Originals\\{FileUtils.GetFileNameWithoutExtension(pathOfMedia)}({originialMedia.MediaId}){FileUtils.GetExtension(pathOfMedia)}";
+                return $"{mediaDirectory}\\Darkroom Originals\\{FileUtils.GetFileNameWithoutExtension(pathOfMedia)}({originalMedia.MediaId}){FileUtils.GetExtension(pathOfMedia)}";
             }
             return string.Empty;
         }
@@ -154,23 +154,23 @@ namespace FTM.Data.DB.SQLite
             public string Crop;
         }
         protected void UpdatePictureProfiles(
-            SQLiteTransaction transaction, SQLiteConnection connection, Action<PictureProfileInfo> pathCrop)
+            SQLiteTransaction transaction, SQLiteConnection connection, Action<PictureProfileInfo> patchCrop)
         {
             var selectPictureProfilesSql =
                 @"select id, PreferredMediaFileCrop from Person  where PreferredMediaFileCrop is not null";
             var pictureProfiles = ReadItems(transaction, connection, selectPictureProfilesSql, CreatePictureProfileInfo);
 
-            using (var updateFileHash = connection.CreateCommand())
+            using (var updateCrop = connection.CreateCommand())
             {
-                updateFileHash.Transaction = transaction;
-                updateFileHash.CommandText = @"UPDATE Person SET PreferredMediaFileCrop = @crop WHERE ID = @id";
+                updateCrop.Transaction = transaction;
+                updateCrop.CommandText = @"UPDATE Person SET PreferredMediaFileCrop = @crop WHERE ID = @id";
                 foreach (var pictureProfile in pictureProfiles)
                 {
-                    pathCrop(pictureProfile);
-                    updateFileHash.Parameters.Clear();
-                    updateFileHash.Parameters.AddWithValue("@id", pictureProfile.Id);
-                    updateFileHash.Parameters.AddWithValue("@crop", pictureProfile.Crop);
-                    updateFileHash.ExecuteNonQuery();
+                    patchCrop(pictureProfile);
+                    updateCrop.Parameters.Clear();
+                    updateCrop.Parameters.AddWithValue("@id", pictureProfile.Id);
+                    updateCrop.Parameters.AddWithValue("@crop", pictureProfile.Crop);
+                    updateCrop.ExecuteNonQuery();
                 }
             }
         }

@@ -20,29 +20,29 @@ namespace FTM.Data.DB.SQLite
             var split = value.Split(new [] { '/' });
             if (split.Length != 3) return value;
 
-            var firstName = split[0].Trim();
-            var middleName = split[1].Trim();
-            var surname = split[2].Trim();
+            var givenName = split[0].Trim();
+            var familyName = split[1].Trim();
+            var suffix = split[2].Trim();
 
-            if (firstName.Length > 0)
-                converted.Append(firstName);
+            if (givenName.Length > 0)
+                converted.Append(givenName);
 
-            if (middleName.Length > 0)
+            if (familyName.Length > 0)
             {
                 if (converted.Length > 0)
                 {
                     converted.Append(' ');
                 }
-                converted.Append(middleName);
+                converted.Append(familyName);
             }
 
-            if (surname.Length > 0)
+            if (suffix.Length > 0)
             {
                 if (converted.Length > 0)
                 {
                     converted.Append(' ');
                 }
-                converted.Append(surname);
+                converted.Append(suffix);
             }
 
             return converted.ToString();

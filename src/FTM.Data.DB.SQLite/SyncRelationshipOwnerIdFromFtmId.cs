@@ -13,7 +13,7 @@ namespace FTM.Data.DB.SQLite
             }
 
             var compositeText = args[0] as string;
-            return string.IsNullOrWhiteSpace(compositeText) ? null : (object) (GetItemFromComposite(compositeText, 3) ?? default(long?));
+            return string.IsNullOrWhiteSpace(compositeText) ? null : (object) GetItemFromComposite(compositeText, 3);
         }
     }
 }
