@@ -71,7 +71,15 @@ namespace FTM.Data.DB.SQLite
                 }
                 catch (System.Exception)
                 {
-                    transaction.Rollback();
+                    try
+                    {
+                        transaction.Rollback();
+                    }
+                    catch (System.Exception)
+                    {
+                        // ignored: the transaction was already committed when VACUUM or the version failed
+                    }
+
                     throw;
                 }
                 finally

@@ -37,10 +37,10 @@ namespace FTM.SQLiteCustomFunctions
             char[] lpWideCharStr1 = new char[len1];
             char[] lpWideCharStr2 = new char[len2];
 
-            MultiByteToWideChar(CP_UTF8, 0, ptr1, len1, lpWideCharStr1, len1);
-            MultiByteToWideChar(CP_UTF8, 0, ptr2, len2, lpWideCharStr2, len2);
+            int charCount1 = MultiByteToWideChar(CP_UTF8, 0, ptr1, len1, lpWideCharStr1, len1);
+            int charCount2 = MultiByteToWideChar(CP_UTF8, 0, ptr2, len2, lpWideCharStr2, len2);
 
-            return (CompareStringW(LOCALE_NAME_USER_DEFAULT, NORM_IGNORECASE, lpWideCharStr1, len1, lpWideCharStr2, len2) - 2);
+            return (CompareStringW(LOCALE_NAME_USER_DEFAULT, NORM_IGNORECASE, lpWideCharStr1, charCount1, lpWideCharStr2, charCount2) - 2);
         }
 
     }
