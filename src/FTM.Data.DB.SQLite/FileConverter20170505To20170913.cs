@@ -235,12 +235,14 @@ namespace FTM.Data.DB.SQLite
                                         continue;
                                     }
 
-                                    var thumbnail = MediaFileHelper.CreateThumbnail(image) as Bitmap;
-                                    if (thumbnail == null)
-                                        continue;
+                                    using (var thumbnail = MediaFileHelper.CreateThumbnail(image) as Bitmap)
+                                    {
+                                        if (thumbnail == null)
+                                            continue;
 
-                                    thumbnail.RotateFlip(imageOrientation);
-                                    bytes = MediaFileHelper.SaveThumbnail(thumbnail);
+                                        thumbnail.RotateFlip(imageOrientation);
+                                        bytes = MediaFileHelper.SaveThumbnail(thumbnail);
+                                    }
                                 }
                             }
                             catch
