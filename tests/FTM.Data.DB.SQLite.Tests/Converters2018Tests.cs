@@ -161,7 +161,7 @@ namespace FTM.Data.DB.SQLite.Tests
                 TreeFile.Execute(connection, "UPDATE Person SET PreferredMediaFileCrop = '{\"x\":\"-5\",\"y\":\"7\",\"fileHash\":\"" + Sha1(Photo) + "\"}' WHERE ID = 1");
             }
 
-            // The journal's times are unix seconds on a machine in any time zone.
+            // The journal's times are unix seconds, rounded to the nearest one, on a machine in any time zone.
             var zone = Environment.GetEnvironmentVariable("TZ");
             var started = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             try
@@ -183,7 +183,7 @@ namespace FTM.Data.DB.SQLite.Tests
             Assert.Equal(new[] { "0|0" }, TreeChain.Rows(path, 20190522, "SELECT State, Attempts FROM Sync_Media"));
             Assert.Equal(new[] { "3|MediaFile|1", "3|MediaFile|2", "3|MediaFileOriginal|1", "3|Person|1" },
                 TreeChain.Rows(path, 20190522, "SELECT Type, TableName, OID FROM Journal ORDER BY ID"));
-            Assert.Equal(new[] { "1" }, TreeChain.Rows(path, 20190522, $"SELECT DISTINCT Time BETWEEN {started} AND {DateTimeOffset.UtcNow.ToUnixTimeSeconds()} FROM Journal"));
+            Assert.Equal(new[] { "1" }, TreeChain.Rows(path, 20190522, $"SELECT DISTINCT Time BETWEEN {started} AND {DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 1} FROM Journal"));
             Assert.Equal(new[] { $"{{\"FileHash\":\"{Md5(Photo)}\"}}" }, TreeChain.Rows(path, 20190522, "SELECT ValuesData FROM Journal WHERE ID = 1"));
 
             new FileConverter20190522To20180213().Convert(path);
